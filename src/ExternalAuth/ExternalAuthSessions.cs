@@ -39,6 +39,7 @@ namespace JalbeTo.ExternalAuth
                 try
                 {
                     using (var pipe = new NamedPipeServerStream(PipeName(channelId), PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+                    using (cancellationToken.Register(pipe.Dispose))
                     {
                         await pipe.WaitForConnectionAsync(cancellationToken);
                         var buffer = new char[MaximumUrlLength + 1];
@@ -49,13 +50,10 @@ namespace JalbeTo.ExternalAuth
                             onCallback(url);
                     }
                 }
-                catch (OperationCanceledException)
-                {
-                    return;
-                }
                 catch (Exception ex)
                 {
-                    Trace.TraceWarning("Sign-in callback listener stopped: {0}", ex.Message);
+                    if (!cancellationToken.IsCancellationRequested)
+                        Trace.TraceWarning("Sign-in callback listener stopped: {0}", ex.Message);
                     return;
                 }
             }
