@@ -27,24 +27,19 @@ namespace JalbeTo.ExternalAuth
                 && Array.IndexOf(WebSchemes, scheme.ToLowerInvariant()) < 0;
         }
 
-        /// <summary>The command that the registration must run: this exe, the switch and the URL.</summary>
-        public static string CallbackCommand
-        {
-            get { return "\"" + typeof(ExternalAuthOptions).Assembly.Location + "\" " + CallbackArgument + " \"%1\""; }
-        }
-
-        /// <summary>HKCU\Software\Classes\&lt;Scheme&gt; with a URL Protocol value and shell\open\command running CallbackCommand.</summary>
+        /// <summary>HKCU\Software\Classes\&lt;Scheme&gt; with a URL Protocol value and shell\open\command running this exe with the switch.</summary>
         public static bool IsRegistered()
         {
             var scheme = Scheme;
             if (!IsValidScheme(scheme))
                 return false;
 
+            var callbackCommand = "\"" + typeof(ExternalAuthOptions).Assembly.Location + "\" " + CallbackArgument + " \"%1\"";
             using (var key = Registry.CurrentUser.OpenSubKey(@"Software\Classes\" + scheme))
             using (var command = key?.OpenSubKey(@"shell\open\command"))
             {
                 return key?.GetValue("URL Protocol") != null
-                    && string.Equals(command?.GetValue(null) as string, CallbackCommand, StringComparison.OrdinalIgnoreCase);
+                    && string.Equals(command?.GetValue(null) as string, callbackCommand, StringComparison.OrdinalIgnoreCase);
             }
         }
     }

@@ -13,7 +13,6 @@ namespace Microsoft.Web.WebView2.Core
 {
     public class WebView2RuntimeNotFoundException : Exception
     {
-        public WebView2RuntimeNotFoundException(string message) : base(message) { }
     }
 
     public class CoreWebView2EnvironmentOptions
@@ -22,25 +21,23 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Environment
     {
-        private CoreWebView2Environment(string userDataFolder) { UserDataFolder = userDataFolder; }
-
-        public string UserDataFolder { get; }
+        private CoreWebView2Environment() { }
 
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null, CoreWebView2EnvironmentOptions options = null)
         {
             if (userDataFolder != null) { Directory.CreateDirectory(userDataFolder); }
-            return Task.FromResult(new CoreWebView2Environment(userDataFolder));
+            return Task.FromResult(new CoreWebView2Environment());
         }
     }
 
     public class CoreWebView2Settings
     {
-        public bool AreBrowserAcceleratorKeysEnabled { get; set; } = true;
-        public bool AreDefaultContextMenusEnabled { get; set; } = true;
-        public bool AreDevToolsEnabled { get; set; } = true;
-        public bool IsBuiltInErrorPageEnabled { get; set; } = true;
-        public bool IsStatusBarEnabled { get; set; } = true;
-        public bool IsZoomControlEnabled { get; set; } = true;
+        public bool AreBrowserAcceleratorKeysEnabled { get; set; }
+        public bool AreDefaultContextMenusEnabled { get; set; }
+        public bool AreDevToolsEnabled { get; set; }
+        public bool IsBuiltInErrorPageEnabled { get; set; }
+        public bool IsStatusBarEnabled { get; set; }
+        public bool IsZoomControlEnabled { get; set; }
     }
 
     [Flags]
@@ -68,7 +65,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public enum CoreWebView2ProcessFailedReason
     {
-        Unexpected, Unresponsive, Terminated, Crashed, LaunchFailed, OutOfMemory
+        Unexpected
     }
 
     public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
@@ -80,9 +77,6 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2NavigationStartingEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationStartingEventArgs(string uri) { Uri = uri; }
-        public string Uri { get; }
-        public bool Cancel { get; set; }
     }
 
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
@@ -110,9 +104,8 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2NewWindowRequestedEventArgs : EventArgs
     {
         private readonly Action _complete;
-        internal CoreWebView2NewWindowRequestedEventArgs(string uri, Action complete) { Uri = uri; _complete = complete; }
+        internal CoreWebView2NewWindowRequestedEventArgs(Action complete) { _complete = complete; }
         internal bool Deferred { get; private set; }
-        public string Uri { get; }
         public CoreWebView2 NewWindow { get; set; }
         public bool Handled { get; set; }
         public CoreWebView2Deferral GetDeferral() { Deferred = true; return new CoreWebView2Deferral(_complete); }
@@ -123,6 +116,7 @@ namespace Microsoft.Web.WebView2.Core
         private static readonly Dictionary<int, CoreWebView2> Views = new Dictionary<int, CoreWebView2>();
         private static Thread _console;
         private readonly SynchronizationContext _ui;
+        private readonly int _number;
         private readonly List<string> _scripts = new List<string>();
         private readonly List<string> _posted = new List<string>();
 
@@ -131,8 +125,8 @@ namespace Microsoft.Web.WebView2.Core
             _ui = SynchronizationContext.Current ?? new SynchronizationContext();
             lock (Views)
             {
-                Number = Views.Count + 1;
-                Views.Add(Number, this);
+                _number = Views.Count + 1;
+                Views.Add(_number, this);
                 if (_console == null)
                 {
                     _console = new Thread(ReadConsole) { IsBackground = true, Name = "WebView2 stand-in console" };
@@ -150,8 +144,6 @@ namespace Microsoft.Web.WebView2.Core
         public event EventHandler<object> DocumentTitleChanged;
         public event EventHandler<CoreWebView2ProcessFailedEventArgs> ProcessFailed;
 
-        /// <summary>Stand-in only: the view's number N on the console.</summary>
-        public int Number { get; }
         /// <summary>Stand-in only: the scripts added for new documents.</summary>
         public IReadOnlyList<string> Scripts { get { return _scripts; } }
         /// <summary>Stand-in only: the JSON messages posted to the page.</summary>
@@ -180,9 +172,8 @@ namespace Microsoft.Web.WebView2.Core
             Print("navigate " + Source);
             _ui.Post(_ =>
             {
-                var starting = new CoreWebView2NavigationStartingEventArgs(Source);
-                NavigationStarting?.Invoke(this, starting);
-                if (!starting.Cancel) { NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(CoreWebView2WebErrorStatus.Unknown)); }
+                NavigationStarting?.Invoke(this, new CoreWebView2NavigationStartingEventArgs());
+                NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(CoreWebView2WebErrorStatus.Unknown));
             }, null);
         }
 
@@ -208,7 +199,7 @@ namespace Microsoft.Web.WebView2.Core
                     break;
                 case "open":
                     CoreWebView2NewWindowRequestedEventArgs args = null;
-                    args = new CoreWebView2NewWindowRequestedEventArgs(argument, () => args.NewWindow?.Navigate(argument));
+                    args = new CoreWebView2NewWindowRequestedEventArgs(() => args.NewWindow?.Navigate(argument));
                     NewWindowRequested?.Invoke(this, args);
                     if (!args.Deferred) { args.NewWindow?.Navigate(argument); }
                     break;
@@ -233,7 +224,7 @@ namespace Microsoft.Web.WebView2.Core
 
         private void Print(string text)
         {
-            Console.Out.WriteLine("[webview2 " + Number + "] " + text);
+            Console.Out.WriteLine("[webview2 " + _number + "] " + text);
             Console.Out.Flush();
         }
 
