@@ -80,8 +80,9 @@ namespace JalbeTo.ExternalAuth
             {
                 message = _serializer.Deserialize<Dictionary<string, object>>(args.WebMessageAsJson);
             }
-            catch (ArgumentException)
+            catch (Exception)
             {
+                // Not a message object: not meant for this bridge.
                 return;
             }
             var requestId = Text(message, "requestId");
