@@ -230,7 +230,7 @@ namespace JalbeTo
             throw new ArgumentException("INVALID_PARAMETERS");
         }
 
-        private static string Text(IDictionary<string, object> values, string key)
+        internal static string Text(IDictionary<string, object> values, string key)
         {
             object value;
             string text;

@@ -48,17 +48,15 @@ namespace JalbeTo.AppsFlyer
             await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
             try
             {
-                if (!_state.FirstOpenAccepted)
+                var firstOpen = !_state.FirstOpenAccepted;
+                var accepted = await SendAsync(firstOpen ? "first_open" : "session", Guid.NewGuid().ToString("D"), _state.CustomerUserId, null, cancellationToken).ConfigureAwait(false);
+                if (firstOpen)
                 {
-                    if (!await SendAsync("first_open", Guid.NewGuid().ToString("D"), _state.CustomerUserId, null, cancellationToken).ConfigureAwait(false))
+                    if (!accepted)
                         return;
 
                     _state.FirstOpenAccepted = true;
                     Save();
-                }
-                else
-                {
-                    await SendAsync("session", Guid.NewGuid().ToString("D"), _state.CustomerUserId, null, cancellationToken).ConfigureAwait(false);
                 }
                 await SendPendingAsync(cancellationToken).ConfigureAwait(false);
             }

@@ -85,13 +85,16 @@ namespace JalbeTo.ExternalAuth
                 // Not a message object: not meant for this bridge.
                 return;
             }
-            var requestId = Text(message, "requestId");
-            var relayId = Text(message, "__briretiaRelayId");
-            if (Text(message, "type") != RequestType || requestId.Length == 0 || requestId.Length > 64 || relayId.Length > 100)
+            if (message == null)
+                return;
+
+            var requestId = NativeHttpRequestBridge.Text(message, "requestId");
+            var relayId = NativeHttpRequestBridge.Text(message, "__briretiaRelayId");
+            if (NativeHttpRequestBridge.Text(message, "type") != RequestType || requestId.Length == 0 || requestId.Length > 64 || relayId.Length > 100)
                 return;
 
             Uri uri;
-            if (!Uri.TryCreate(Text(message, "url"), UriKind.Absolute, out uri) || uri.Scheme != Uri.UriSchemeHttps)
+            if (!Uri.TryCreate(NativeHttpRequestBridge.Text(message, "url"), UriKind.Absolute, out uri) || uri.Scheme != Uri.UriSchemeHttps)
             {
                 PostResult(requestId, relayId, "error", "INVALID_URL");
                 return;
@@ -143,12 +146,6 @@ namespace JalbeTo.ExternalAuth
                 [key] = value,
                 ["__briretiaRelayId"] = relayId
             }));
-        }
-
-        private static string Text(IDictionary<string, object> values, string key)
-        {
-            object value;
-            return values != null && values.TryGetValue(key, out value) && value is string ? ((string)value).Trim() : string.Empty;
         }
     }
 }
