@@ -105,7 +105,7 @@ namespace JalbeTo
                    "                            fromChildFrame = !!event.source && event.source !== window &&\n" +
                    "                                event.source.top === window;\n" +
                    "                        } catch (_) {}\n" +
-                   "                        if (!fromChildFrame) return;\n" +
+                   "                        if (!fromChildFrame || event.origin !== window.location.origin) return;\n" +
                    "                        if (message.direction === 'release') {\n" +
                    "                            const target = nativeAsyncTargets.get(message.relayId);\n" +
                    "                            if (target?.source === event.source) nativeAsyncTargets.delete(message.relayId);\n" +

@@ -15,6 +15,7 @@ namespace JalbeTo
         private readonly string _directory;
         private readonly string _path;
         private Dictionary<string, object> _values;
+        private string _damagedPath;
 
         internal NativeJsonStorage(string directory)
         {
@@ -81,6 +82,7 @@ namespace JalbeTo
             {
                 // Preserve the damaged file for diagnosis and continue with an empty isolated state.
                 Trace.TraceWarning("Native JSON storage load failed: {0}", exception.GetType().Name);
+                _damagedPath = _path + "." + Guid.NewGuid().ToString("N") + ".damaged";
                 return new Dictionary<string, object>();
             }
         }
@@ -97,8 +99,9 @@ namespace JalbeTo
                     ["values"] = _values
                 });
                 File.WriteAllText(temporary, document, new UTF8Encoding(false));
-                if (File.Exists(_path)) { File.Replace(temporary, _path, null); }
+                if (File.Exists(_path)) { File.Replace(temporary, _path, _damagedPath); }
                 else { File.Move(temporary, _path); }
+                _damagedPath = null;
             }
             finally
             {

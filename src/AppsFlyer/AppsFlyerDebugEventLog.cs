@@ -26,7 +26,7 @@ namespace JalbeTo.AppsFlyer
                 _records.Add(record);
                 form = _form;
             }
-            if (form != null)
+            if (form != null && !form.IsDisposed)
             {
                 form.BeginInvoke(new Action(() => form.AddRecord(record)));
             }

@@ -116,6 +116,7 @@ namespace JalbeTo.Tests
             view.Execute("message {\"type\":\"appsflyer.setDebugEventLogEnabled\",\"enabled\":false}");
             Assert.False(window.Visible);
             window.Dispose();
+            Assert.Equal("queued", NativeBridgeTests.Ask(view, "e5", logEvent + "\"eventName\":\"after_close\"")["delivery"]);
         }
 
         [Fact]

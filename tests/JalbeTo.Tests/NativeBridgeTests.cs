@@ -56,6 +56,34 @@ namespace JalbeTo.Tests
             Assert.Equal(true, Ask(view, "s6", storage + "\"action\":\"remove\",\"key\":\"hero\"")["result"]);
             Assert.Equal(false, Ask(view, "s7", storage + "\"action\":\"has\",\"key\":\"hero\"")["result"]);
             Assert.False(new NativeJsonStorage(directory).Contains("hero"));
+
+            const string damaged = "{\"version\":1,\"values\":{\"gold\":500";
+            File.WriteAllText(Path.Combine(directory, "storage.json"), damaged);
+            new NativeJsonStorage(directory).Set("hero", 8);
+            Assert.Equal(damaged, File.ReadAllText(Directory.GetFiles(directory, "storage.json.*.damaged").Single()));
+            Assert.Equal(8, new NativeJsonStorage(directory).Get("hero"));
+        }
+
+        [Fact]
+        public void ChildFramesReachTheLauncherThroughTheGamePageOnlyFromItsOrigin()
+        {
+            var page = new Jint.Engine().Execute(@"
+                const posted = [];
+                const listeners = {};
+                var window = {
+                    location: { protocol: 'https:', origin: 'https://game-api.example' },
+                    chrome: { webview: { postMessage: message => posted.push(message), addEventListener: () => {} } },
+                    addEventListener: (type, listener) => { listeners[type] = listener; }
+                };
+                window.top = window;");
+            page.Execute(NativeChannelWebBridge.CreateScript("mir2", "pc", "jalbeto", "jalbeto", "1.0.0"));
+            page.Execute(@"
+                const frame = { top: window, postMessage: () => {} };
+                for (const origin of ['https://ads.example', 'https://game-api.example']) {
+                    listeners.message({ source: frame, origin: origin, data: { channel: 'BRIRETIA_NATIVE_ASYNC_V1',
+                        direction: 'request', relayId: origin, payload: { type: 'briretia.nativeStorage.request' } } });
+                }");
+            Assert.Equal("https://game-api.example", page.Evaluate("posted.map(message => message.__briretiaRelayId).join()").ToString());
         }
 
         [Fact]
