@@ -27,9 +27,9 @@ namespace JalbeTo
             {
                 ShowFatalError("처리되지 않은 오류가 발생했습니다.", e.ExceptionObject as Exception);
             };
-            var applicationStart = new AppsFlyerInitializer();
-            applicationStart.TrackEvent("APP_OPEN", null, null);
-            Application.Run(new MainForm(new IApplicationInitializer[] { new DefaultApplicationInitializer(), new UpdateCheckInitializer(), applicationStart }));
+            var appsFlyerInitializer = new AppsFlyerInitializer();
+            appsFlyerInitializer.TrackEvent("APP_OPEN", null, null);
+            Application.Run(new MainForm(new IApplicationInitializer[] { new DefaultApplicationInitializer(), new UpdateCheckInitializer(), appsFlyerInitializer }));
         }
 
         private static void ShowFatalError(string message, Exception exception)
